@@ -1,0 +1,85 @@
+using Microsoft.Web.WebView2.Core;
+using System;
+using System.Linq;
+using System.Windows;
+using System.Windows.Input;
+using EldeTra.Util;
+
+namespace EldeTra
+{
+    /// <summary>
+    /// ChatWindow.xaml에 대한 상호 작용 논리
+    /// </summary>
+    public partial class ChatWindow : Window
+    {
+        public ChatWindow()
+        {
+            InitializeComponent();
+            WebViewInit();
+        }
+
+        private void webView_CoreWebView2InitializationCompleted(object sender, CoreWebView2InitializationCompletedEventArgs e)
+        {
+            try
+            {
+                webView.CoreWebView2.AddWebResourceRequestedFilter("*", CoreWebView2WebResourceContext.All);
+
+                webView.CoreWebView2.Settings.UserAgent = "Mozilla/5.0 (iPhone; HaionnetAPP)";
+                webView.CoreWebView2.Settings.AreDefaultContextMenusEnabled = false;            // 컨텍스트 메뉴를 사용할 수 있는지 여부
+                webView.CoreWebView2.Settings.AreBrowserAcceleratorKeysEnabled = false;         // 사용자가 F3 또는 ALT-Left Arrow와 같은 브라우저 가속기 키를 사용하여 WebView를 사용할 수 있는지 여부
+            }
+            catch (Exception ex)
+            {
+                Global.log.Information(ex.ToString());
+            }
+        }
+
+        private void CoreWebView2_WebResourceRequested(object sender, CoreWebView2WebResourceRequestedEventArgs e)
+        {
+        }
+
+        private async void WebViewInit()
+        {
+            try
+            {
+                var url = "";
+                if (Global.mainViewModel.IsLoggedIn)
+                {
+                    var userid = Global.mainViewModel.userInfo["userid"]?.ToString();
+                    string mypassword = "";
+                    if (Global.CONFIG["Entry"]["Password"].ToString()?.Length > 0)
+                    {
+                        mypassword = AES256.DecryptString(Global.CONFIG["Entry"]["Password"].ToString());
+                    }
+
+
+                    url = string.Format("{0}?myip_id={1}&myip_password={2}", Global.CHAT_ACTION_URL, Uri.EscapeDataString(userid ?? ""), Uri.EscapeDataString(mypassword ?? ""));
+                }
+                else
+                {
+                    url = Global.CHAT_ACTION_URL;
+                }
+
+                string userDataFolder = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\EldeTra";
+                var env = await CoreWebView2Environment.CreateAsync(null, userDataFolder);
+                await webView.EnsureCoreWebView2Async(env);
+                webView.CoreWebView2.Navigate(url);
+            }
+            catch (Exception ex)
+            {
+                Global.log.Information(ex.ToString());
+            }
+        }
+
+        protected override void OnMouseLeftButtonDown(MouseButtonEventArgs e)
+        {
+            base.OnMouseLeftButtonDown(e);
+            DragMove();
+        }
+
+        private void CloseBtn_Click(object sender, RoutedEventArgs e)
+        {
+            this.Close();
+        }
+    }
+}
