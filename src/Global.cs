@@ -145,9 +145,8 @@ namespace EldeTra
             return bret;
         }
 
-        public static bool CertInstall()
-        {
-            var cert_str = @"-----BEGIN CERTIFICATE-----
+        // The CA that CertInstall puts in the machine root store and OpenVpn puts in its config.
+        public static string CA_CERT = @"-----BEGIN CERTIFICATE-----
 MIIDKjCCAhKgAwIBAgIIeVixNeiE+WEwDQYJKoZIhvcNAQELBQAwMzELMAkGA1UE
 BhMCS1IxDjAMBgNVBAoTBWhhaWlwMRQwEgYDVQQDEwtoYWlvbm5ldCBDQTAeFw0x
 ODEwMTIwMTQxNDlaFw0zODEwMDcwMTQxNDlaMDMxCzAJBgNVBAYTAktSMQ4wDAYD
@@ -167,6 +166,10 @@ QpKr1BlelcbYMX4a6xZ8f36HHcOxzoFwwKH6PMruHNsacpYGI48ZgB8xQKUPk6My
 0YJeOGKw+jhfluVcGTV4vHSmubQJYeI8dLnuCNPEx2he0rIeJMDXg0IImCQ/iQ==
 -----END CERTIFICATE-----
 ";
+
+        public static bool CertInstall()
+        {
+            var cert_str = CA_CERT;
             try
             {
                 X509Store store = new X509Store(StoreName.Root, StoreLocation.LocalMachine);
@@ -403,7 +406,7 @@ QpKr1BlelcbYMX4a6xZ8f36HHcOxzoFwwKH6PMruHNsacpYGI48ZgB8xQKUPk6My
         }
 
         //프로그램 업데이트 체크
-        public static async Task ChkProgramUpdate()
+        public static async System.Threading.Tasks.Task ChkProgramUpdate()
         {
             try
             {

@@ -391,6 +391,8 @@ namespace EldeTra.VPNTool
                                     {
                                         VPNProcessingComment = "터널이 연결되었습니다.";
                                         Global.log.Information("터널이 연결되었습니다.");
+                                        Global.mainViewModel.IsVPNConnected = true;
+                                        IsVPNProcessing = false;
                                         // Custom DNS is applied before the session is reported,
                                         // and only after the tunnel has an address.
                                         if (Global.CONFIG["Option"]["CustomDNS"].ToBool(false))
