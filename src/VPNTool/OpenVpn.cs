@@ -298,6 +298,7 @@ namespace EldeTra.VPNTool
         {
             management?.Close();
             management = null;
+            last_state = null;
             try
             {
                 if (openvpn_process != null && !openvpn_process.HasExited)

@@ -275,8 +275,11 @@ namespace EldeTra.VPNTool
             {
                 try
                 {
-                    await Task.Delay(TimeSpan.FromMinutes(minutes), cts.Token);
-                    ChangeIP();
+                    while (true)
+                    {
+                        await Task.Delay(TimeSpan.FromMinutes(minutes), cts.Token);
+                        ChangeIP();
+                    }
                 }
                 catch (TaskCanceledException)
                 {
@@ -306,20 +309,20 @@ namespace EldeTra.VPNTool
             {
                 loop = Task.Run(async () =>
                 {
-                    try
+                    while (!cts.IsCancellationRequested)
                     {
-                        while (true)
+                        try
                         {
                             await Task.Delay(period, cts.Token);
                             work();
                         }
-                    }
-                    catch (TaskCanceledException)
-                    {
-                    }
-                    catch (Exception e)
-                    {
-                        Global.log.Information(e.ToString());
+                        catch (TaskCanceledException)
+                        {
+                        }
+                        catch (Exception e)
+                        {
+                            Global.log.Information(e.ToString());
+                        }
                     }
                 });
             }

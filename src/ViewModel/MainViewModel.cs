@@ -143,7 +143,6 @@ namespace EldeTra.ViewModel
             {
                 return _DisconnectCommand ?? (_DisconnectCommand = new RelayCommand<object>(async param =>
                 {
-                    Global.vpn?.AutoChangeThreadStop();
                     if (Global.vpn != null) await Global.vpn.DisConn();
                 }, param => true));
             }
