@@ -139,6 +139,7 @@ namespace EldeTra.VPNTool
                 return;
             }
 
+            int.TryParse(answer["is_multi"]?.ToString(), out int isMulti);
             init(Global.mainViewModel.VpnMethod,
                  answer["conn_id"]?.ToString() ?? "",
                  answer["conn_pw"]?.ToString() ?? "",
@@ -147,7 +148,7 @@ namespace EldeTra.VPNTool
                  answer["product_type"]?.ToString() ?? "",
                  answer["attr_name"]?.ToString() ?? "",
                  answer["dynamic_product_key"]?.ToString() ?? "",
-                 answer["is_multi"]?.ToObject<int>() ?? 0,
+                 isMulti,
                  answer["end_date"]?.ToString() ?? "",
                  answer["speed"]?.ToString() ?? "",
                  null);
