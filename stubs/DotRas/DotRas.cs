@@ -26,7 +26,7 @@ namespace DotRas
 
     public enum RasDeviceType { Vpn }
 
-    public enum RasEncryptionType { None, Optional, Require, RequireMax }
+    public enum RasEncryptionType { Optional }
 
     public enum RasPreSharedKey { Client }
 
@@ -34,24 +34,19 @@ namespace DotRas
 
     public class RasException : Exception
     {
-        public RasException(int errorCode, string message) : base(message) { ErrorCode = errorCode; }
-
-        public int ErrorCode { get; private set; }
+        public RasException(string message) : base(message) { }
     }
 
     public class RasDialException : RasException
     {
-        public RasDialException(int errorCode, string message) : base(errorCode, message) { }
+        public RasDialException(string message) : base(message) { }
     }
 
     public class RasDevice
     {
-        public string Name { get; private set; }
-        public RasDeviceType DeviceType { get; private set; }
-
         public static RasDevice Create(string name, RasDeviceType deviceType)
         {
-            return new RasDevice { Name = name, DeviceType = deviceType };
+            return new RasDevice();
         }
     }
 
@@ -69,11 +64,8 @@ namespace DotRas
     {
         public string Name { get; private set; }
         public string PhoneNumber { get; set; }
-        public RasVpnStrategy VpnStrategy { get; private set; }
-        public RasDevice Device { get; private set; }
         public RasEncryptionType EncryptionType { get; set; }
         public RasEntryOptions Options { get; private set; }
-        public string PreSharedKey { get; private set; }
 
         public static RasEntry CreateVpnEntry(string name, string serverAddress, RasVpnStrategy strategy, RasDevice device, bool useRemoteDefaultGateway)
         {
@@ -81,15 +73,12 @@ namespace DotRas
             {
                 Name = name,
                 PhoneNumber = serverAddress,
-                VpnStrategy = strategy,
-                Device = device,
                 Options = new RasEntryOptions { RemoteDefaultGateway = useRemoteDefaultGateway }
             };
         }
 
         public bool UpdateCredentials(RasPreSharedKey key, string value)
         {
-            PreSharedKey = value;
             return true;
         }
     }
@@ -171,7 +160,7 @@ namespace DotRas
             }
             if (entry == null)
             {
-                throw new RasDialException(623, "The phone book entry for this connection could not be found.");
+                throw new RasDialException("The phone book entry for this connection could not be found.");
             }
 
             IsBusy = true;
@@ -192,7 +181,7 @@ namespace DotRas
                 {
                     const string message = "The user name or password is not valid in the domain.";
                     StateChanged?.Invoke(this, new StateChangedEventArgs(RasConnectionState.Authenticate, 691, message));
-                    Complete(new DialCompletedEventArgs(new RasDialException(691, message), false, false, false));
+                    Complete(new DialCompletedEventArgs(new RasDialException(message), false, false, false));
                     return;
                 }
                 if (state == RasConnectionState.Connected)
