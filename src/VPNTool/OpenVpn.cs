@@ -18,7 +18,6 @@ namespace EldeTra.VPNTool
         private string _password = "";
         private int status = 0;
         public static Thread conn_thread;
-        public static Thread ovpn_state_check_thread;
 
         private string openvpnexe = "";
         private string config_file = "";
@@ -232,8 +231,7 @@ namespace EldeTra.VPNTool
                 conn_thread = new Thread(new ThreadStart(() => {
                     VPNProcessingComment = "VPN을 연결중입니다.";
                     start_openvpn();
-                    ovpn_state_check_thread = new Thread(() => ovpn_state_checker().Wait()) { IsBackground = true };
-                    ovpn_state_check_thread.Start();
+                    ovpn_state_checker().Wait();
                 }));
 
                 conn_thread.IsBackground = true;
@@ -277,7 +275,7 @@ namespace EldeTra.VPNTool
 
             await Task.Run(() => {
                 // Gives openvpn.exe 3 seconds to report EXITING before the port is closed.
-                if (ovpn_state_check_thread != null && !ovpn_state_check_thread.Join(3000))
+                if (conn_thread != null && !conn_thread.Join(3000))
                 {
                     management?.Close();
                 }
