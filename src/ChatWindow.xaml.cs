@@ -1,6 +1,8 @@
 using Microsoft.Web.WebView2.Core;
 using System;
+using System.IO;
 using System.Linq;
+using System.Text;
 using System.Windows;
 using System.Windows.Input;
 using EldeTra.Util;
@@ -43,6 +45,7 @@ namespace EldeTra
             try
             {
                 var url = "";
+                string form = null;
                 if (Global.mainViewModel.IsLoggedIn)
                 {
                     var userid = Global.mainViewModel.userInfo["userid"]?.ToString();
@@ -53,7 +56,9 @@ namespace EldeTra
                     }
 
 
-                    url = string.Format("{0}?myip_id={1}&myip_password={2}", Global.CHAT_ACTION_URL, Uri.EscapeDataString(userid ?? ""), Uri.EscapeDataString(mypassword ?? ""));
+                    // The ID and password go in a POST body, never in the address.
+                    url = Global.CHAT_ACTION_URL;
+                    form = string.Format("myip_id={0}&myip_password={1}", Uri.EscapeDataString(userid ?? ""), Uri.EscapeDataString(mypassword ?? ""));
                 }
                 else
                 {
@@ -63,7 +68,15 @@ namespace EldeTra
                 string userDataFolder = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\EldeTra";
                 var env = await CoreWebView2Environment.CreateAsync(null, userDataFolder);
                 await webView.EnsureCoreWebView2Async(env);
-                webView.CoreWebView2.Navigate(url);
+                if (form == null)
+                {
+                    webView.CoreWebView2.Navigate(url);
+                }
+                else
+                {
+                    var body = new MemoryStream(Encoding.UTF8.GetBytes(form));
+                    webView.CoreWebView2.NavigateWithWebResourceRequest(env.CreateWebResourceRequest(url, "POST", body, "Content-Type: application/x-www-form-urlencoded"));
+                }
             }
             catch (Exception ex)
             {

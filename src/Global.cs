@@ -194,9 +194,11 @@ QpKr1BlelcbYMX4a6xZ8f36HHcOxzoFwwKH6PMruHNsacpYGI48ZgB8xQKUPk6My
         {
             try
             {
-                RegistryKey rk = Registry.LocalMachine.OpenSubKey(path);
-                if (rk == null) return "";
-                return (string)rk.GetValue(key);
+                using (RegistryKey rk = Registry.LocalMachine.OpenSubKey(path))
+                {
+                    if (rk == null) return "";
+                    return (string)rk.GetValue(key);
+                }
             }
             catch { return ""; }
         }
@@ -290,17 +292,24 @@ QpKr1BlelcbYMX4a6xZ8f36HHcOxzoFwwKH6PMruHNsacpYGI48ZgB8xQKUPk6My
                             arguments += " tap0901";
                         }
 
-                        using (Process process = new Process())
+                        try
                         {
-                            process.StartInfo = new ProcessStartInfo
+                            using (Process process = new Process())
                             {
-                                FileName = exe_path.Replace(@"\", @"\\"),
-                                Arguments = arguments.Replace(@"\", @"\\"),
-                                WindowStyle = ProcessWindowStyle.Hidden,
-                                Verb = "runas"
-                            };
-                            process.Start();
-                            process.WaitForExit();
+                                process.StartInfo = new ProcessStartInfo
+                                {
+                                    FileName = exe_path.Replace(@"\", @"\\"),
+                                    Arguments = arguments.Replace(@"\", @"\\"),
+                                    WindowStyle = ProcessWindowStyle.Hidden,
+                                    Verb = "runas"
+                                };
+                                process.Start();
+                                process.WaitForExit();
+                            }
+                        }
+                        catch (Exception ex)
+                        {
+                            log.Information(ex.ToString());
                         }
 
 
@@ -321,7 +330,7 @@ QpKr1BlelcbYMX4a6xZ8f36HHcOxzoFwwKH6PMruHNsacpYGI48ZgB8xQKUPk6My
         public static string SHA256Hash(string data)
         {
             SHA256Managed hashstring = new SHA256Managed();
-            byte[] hash = hashstring.ComputeHash(Encoding.ASCII.GetBytes(data));
+            byte[] hash = hashstring.ComputeHash(Encoding.UTF8.GetBytes(data));
             StringBuilder hashString = new StringBuilder();
             foreach (byte x in hash)
             {
@@ -365,9 +374,11 @@ QpKr1BlelcbYMX4a6xZ8f36HHcOxzoFwwKH6PMruHNsacpYGI48ZgB8xQKUPk6My
         {
             try
             {
-                RegistryKey rk = Registry.LocalMachine.OpenSubKey(path);
-                if (rk == null) return "";
-                return (string)rk.GetValue(key);
+                using (RegistryKey rk = Registry.LocalMachine.OpenSubKey(path))
+                {
+                    if (rk == null) return "";
+                    return (string)rk.GetValue(key);
+                }
             }
             catch { return ""; }
         }
@@ -376,8 +387,10 @@ QpKr1BlelcbYMX4a6xZ8f36HHcOxzoFwwKH6PMruHNsacpYGI48ZgB8xQKUPk6My
         {
             try
             {
-                RegistryKey rk = Registry.LocalMachine.CreateSubKey(path, RegistryKeyPermissionCheck.ReadWriteSubTree);
-                rk.SetValue(key, val, RegistryValueKind.String);
+                using (RegistryKey rk = Registry.LocalMachine.CreateSubKey(path, RegistryKeyPermissionCheck.ReadWriteSubTree))
+                {
+                    rk.SetValue(key, val, RegistryValueKind.String);
+                }
             }
             catch (Exception e)
             {
@@ -418,9 +431,9 @@ QpKr1BlelcbYMX4a6xZ8f36HHcOxzoFwwKH6PMruHNsacpYGI48ZgB8xQKUPk6My
                     string new_version = version_info.TryGetValue("version", out var new_version_val) ? new_version_val.ToString() : "";
                     string download_url = version_info.TryGetValue("download_url", out var download_url_val) ? download_url_val.ToString() : "https://www.vpnservice.example/service/myip/CoolIPInstall.exe";
 
-                    string program_version = Assembly.GetExecutingAssembly().GetName().Version.ToString();
+                    Version program_version = Assembly.GetExecutingAssembly().GetName().Version;
 
-                    if (new_version.Length > 0 && new_version.CompareTo(program_version) > 0)
+                    if (Version.TryParse(new_version, out var newer) && newer > program_version)
                     {
                         log.Information("프로그램 업데이트");
                         await MainWindow._Dispatcher.Invoke(async () =>

@@ -167,5 +167,40 @@ namespace EldeTra.Tests
                 File.Delete(conf);
             }
         }
+
+        [Fact]
+        public async Task WGDisConn_BeforeAnyConnectionEndsIdle()
+        {
+            using (var env = new TestEnv())
+            {
+                // A wireguard.exe that exits 0, where the program runs it (Mono reads the backslashes as slashes).
+                string exe = (Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles) + @"\EldeTra\" +
+                              (Environment.Is64BitOperatingSystem ? "wireguard64" : "wireguard32") + @"\wireguard.exe").Replace('\\', Path.DirectorySeparatorChar);
+                string top = Path.GetDirectoryName(Path.GetDirectoryName(exe));
+                bool made = !Directory.Exists(top);
+                if (made)
+                {
+                    Directory.CreateDirectory(Path.GetDirectoryName(exe));
+                    File.WriteAllText(exe, "#!/bin/sh\nexit 0\n");
+                    System.Diagnostics.Process.Start("chmod", "+x " + exe).WaitForExit();
+                }
+                try
+                {
+                    WG.wg_log_check_thread = null;
+                    var wg = new WG("198.51.100.1", "cHJpdmF0ZQ==", "cHVibGlj", "10.7.0.2", "c2VydmVy");
+                    Global.vpn = wg;
+                    await wg.DisConn();
+                    Assert.Equal("VPN 연결을 끊었습니다.", wg.VPNProcessingComment);
+                    Assert.False(wg.IsVPNProcessing);
+                }
+                finally
+                {
+                    if (made)
+                    {
+                        Directory.Delete(top, true);
+                    }
+                }
+            }
+        }
     }
 }

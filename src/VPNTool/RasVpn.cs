@@ -192,6 +192,11 @@ namespace EldeTra.VPNTool
                 return;
             }
 
+            // isReconn is set before the first await, so a second drop event returns above; it
+            // also has to be true before Conn starts the dial, as the dial's completion handler
+            // reads it to decide whether a failure tears down the UI.
+            isReconn = true;
+
             IsVPNProcessing = true;            
             VPNProcessingComment = "연결이 끊어졌습니다. 다시 연결합니다.";
 
@@ -211,11 +216,7 @@ namespace EldeTra.VPNTool
                 });
             }
 
-            // isReconn has to be true before Conn starts the dial; the dial's completion handler
-            // reads it to decide whether a failure tears down the UI.
             await Global.manageSocket.DelVPNInfo();
-
-            isReconn = true;
 
             Conn();
         }
@@ -223,8 +224,8 @@ namespace EldeTra.VPNTool
 
         /// <summary>
         /// Starts the dial on a background thread and returns immediately. The outcome arrives only
-        /// through the StateChanged and DialCompleted handlers, and exceptions on the thread are
-        /// only logged.
+        /// through the StateChanged and DialCompleted handlers; an exception on the thread is
+        /// logged and ends the connection with its message on the status line.
         /// </summary>
         public override void Conn()
         {
@@ -308,6 +309,7 @@ namespace EldeTra.VPNTool
                     {
                         entry.UpdateCredentials(RasPreSharedKey.Client, "YOUR_L2TP_PRESHARED_KEY");
                     }
+                    phoneBook.Dispose();
 
                     rasDialer.EntryName = entry.Name;
                     rasDialer.PhoneBookPath = phoneBookPath;
@@ -425,14 +427,17 @@ namespace EldeTra.VPNTool
                 catch (RasDialException eDial)
                 {
                     Global.log.Information(eDial.ToString());
+                    DisconnectVPNProcess(eDial.Message);
                 }
                 catch (RasException eRas)
                 {
                     Global.log.Information(eRas.ToString());
+                    DisconnectVPNProcess(eRas.Message);
                 }
                 catch (Exception eEtc)
                 {
                     Global.log.Information(eEtc.ToString());
+                    DisconnectVPNProcess(eEtc.Message);
                 }
             })
             {

@@ -243,32 +243,36 @@ namespace EldeTra.VPNTool
 
         private void install_tunnel()
         {
-            Process proc = new Process();
-            // Backslashes are doubled before the path is passed in quotes on the command line.
-            string arg = "/installtunnelservice \"" + config_file.Replace("\\", "\\\\") + "\"";
-            proc.StartInfo = new ProcessStartInfo()
+            using (Process proc = new Process())
             {
-                FileName = wireguardexe,
-                Arguments = arg,
-                WindowStyle = ProcessWindowStyle.Hidden,
-                Verb = "runas"
-            };
-            proc.Start();
-            proc.WaitForExit();
+                // Backslashes are doubled before the path is passed in quotes on the command line.
+                string arg = "/installtunnelservice \"" + config_file.Replace("\\", "\\\\") + "\"";
+                proc.StartInfo = new ProcessStartInfo()
+                {
+                    FileName = wireguardexe,
+                    Arguments = arg,
+                    WindowStyle = ProcessWindowStyle.Hidden,
+                    Verb = "runas"
+                };
+                proc.Start();
+                proc.WaitForExit();
+            }
         }
 
         private void uninstall_tunnel()
         {
-            Process proc = new Process();
-            proc.StartInfo = new ProcessStartInfo()
+            using (Process proc = new Process())
             {
-                FileName = wireguardexe,
-                Arguments = @"/uninstalltunnelservice wg0",
-                WindowStyle = ProcessWindowStyle.Hidden,
-                Verb = "runas"
-            };
-            proc.Start();
-            proc.WaitForExit();
+                proc.StartInfo = new ProcessStartInfo()
+                {
+                    FileName = wireguardexe,
+                    Arguments = @"/uninstalltunnelservice wg0",
+                    WindowStyle = ProcessWindowStyle.Hidden,
+                    Verb = "runas"
+                };
+                proc.Start();
+                proc.WaitForExit();
+            }
         }
 
         /// <summary>
@@ -277,9 +281,8 @@ namespace EldeTra.VPNTool
         /// </summary>
         private void wg_log_checker()
         {
-            // async lambda to ThreadStart becomes async void: the thread ends at the first await,
-            // the rest runs on the pool, and exceptions there are not caught.
-            wg_log_check_thread = new Thread(new ThreadStart(async () =>
+            // The loop waits for each task on this thread, so DisConn's Join and Interrupt reach it.
+            wg_log_check_thread = new Thread(new ThreadStart(() =>
             {
                 Ringlogger WgRingLogger = new Ringlogger(log_file, "GUI");
                 var cursor = Ringlogger.CursorAll;
@@ -303,7 +306,7 @@ namespace EldeTra.VPNTool
 
                             TrafficChecker_Start();
                             UseTimeChecker_Start();
-                            await Global.manageSocket.SetVPNInfo(ProductType, Method, ConnId, TunnelIP, ServerIp);
+                            Global.manageSocket.SetVPNInfo(ProductType, Method, ConnId, TunnelIP, ServerIp).Wait();
 
                             SvpnClinetInit();
                             SvpnProcessStart();
@@ -316,9 +319,9 @@ namespace EldeTra.VPNTool
                             IsVPNProcessing = false;
                             Global.mainViewModel.IsVPNConnected = false;
 
-                            await TrafficChecker_Stop();
-                            await UseTimeChecker_Stop();
-                            await Global.manageSocket.userInfoUpdate();
+                            TrafficChecker_Stop().Wait();
+                            UseTimeChecker_Stop().Wait();
+                            Global.manageSocket.userInfoUpdate().Wait();
 
                             // Ends the loop after the batch being processed; later messages in the
                             // same batch are still handled.
@@ -364,9 +367,11 @@ namespace EldeTra.VPNTool
                 conn_thread.IsBackground = true;
                 conn_thread.Start();
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-
+                Global.log.Information(ex.ToString());
+                VPNProcessingComment = ex.Message;
+                IsVPNProcessing = false;
             }
         }
 
@@ -391,7 +396,7 @@ namespace EldeTra.VPNTool
             await Task.Run(() => {
                 // Gives the watcher 100 ms to end on its own before it is forced. Thread.Abort is
                 // a .NET Framework API.
-                if (!wg_log_check_thread.Join(100))
+                if (wg_log_check_thread != null && !wg_log_check_thread.Join(100))
                 {
                     wg_log_check_thread.Interrupt();
                     wg_log_check_thread.Abort();

@@ -83,7 +83,7 @@ namespace DotRas
         }
     }
 
-    public class RasPhoneBook
+    public class RasPhoneBook : IDisposable
     {
         // Open phonebooks by path; opening a path again starts it empty, as the caller deletes
         // the file before each dial.
@@ -98,6 +98,11 @@ namespace DotRas
             {
                 Books[phoneBookPath] = Entries;
             }
+        }
+
+        // The entries stay with the path, as they stay in a phonebook file; nothing else is held.
+        public void Dispose()
+        {
         }
     }
 
