@@ -188,7 +188,6 @@ namespace EldeTra.Tests
                 {
                     WG.wg_log_check_thread = null;
                     var wg = new WG("198.51.100.1", "cHJpdmF0ZQ==", "cHVibGlj", "10.7.0.2", "c2VydmVy");
-                    Global.vpn = wg;
                     await wg.DisConn();
                     Assert.Equal("VPN 연결을 끊었습니다.", wg.VPNProcessingComment);
                     Assert.False(wg.IsVPNProcessing);
