@@ -191,7 +191,7 @@ namespace EldeTra.VPNTool
                             UseTimeChecker_Start();
                             await Global.manageSocket.SetVPNInfo(ProductType, Method, ConnId, TunnelIP, ServerIp);
 
-                            SvpnClinetInit();
+                            SvpnClientInit();
                             SvpnProcessStart();
                         }
                         else if (state.Name == "EXITING")

@@ -407,7 +407,7 @@ namespace EldeTra.VPNTool
                                         DisconnectChecker_Start();
                                         TrafficChecker_Start();
                                         UseTimeChecker_Start();
-                                        SvpnClinetInit();
+                                        SvpnClientInit();
                                         SvpnProcessStart();
                                     }
                                 }

@@ -420,7 +420,7 @@ namespace EldeTra.VPNTool
 
         #region Side process
 
-        public void SvpnClinetInit()
+        public void SvpnClientInit()
         {
             Global.sproxy = new SproxyConnect(ServerIp, TunnelIP);
         }

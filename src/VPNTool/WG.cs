@@ -308,7 +308,7 @@ namespace EldeTra.VPNTool
                             UseTimeChecker_Start();
                             Global.manageSocket.SetVPNInfo(ProductType, Method, ConnId, TunnelIP, ServerIp).Wait();
 
-                            SvpnClinetInit();
+                            SvpnClientInit();
                             SvpnProcessStart();
 
                         }
