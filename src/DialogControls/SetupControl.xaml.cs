@@ -204,41 +204,41 @@ namespace EldeTra.DialogControls
             }
         }
 
-        private bool _TabReinstalling;
+        private bool _TapReinstalling;
         /// <summary>
         /// 어댑터 다시 설치
         /// </summary>
-        public bool TabReinstalling
+        public bool TapReinstalling
         {
             get
             {
-                return _TabReinstalling;
+                return _TapReinstalling;
             }
             set
             {
-                _TabReinstalling = value;
-                OnPropertyChanged("TabReinstalling");
+                _TapReinstalling = value;
+                OnPropertyChanged("TapReinstalling");
             }
         }
 
-        private ICommand _TabAdapterReinstall;
+        private ICommand _TapAdapterReinstall;
         /// <summary>
         /// 어댑터 고장 다시 설치
         /// </summary>
-        public ICommand TabAdapterReinstall
+        public ICommand TapAdapterReinstall
         {
             get
             {
-                if (_TabAdapterReinstall == null)
+                if (_TapAdapterReinstall == null)
                 {
                     // The command is built once, and it can always execute, so the button stays
                     // enabled.
-                    _TabAdapterReinstall = new RelayCommand<object>(
-                        param => this.TabAdapterReinstallProcess(param),
+                    _TapAdapterReinstall = new RelayCommand<object>(
+                        param => this.TapAdapterReinstallProcess(param),
                         param => true);
 
                 }
-                return _TabAdapterReinstall;
+                return _TapAdapterReinstall;
             }
         }
 
@@ -246,7 +246,7 @@ namespace EldeTra.DialogControls
         /// 어댑터 고장 다시 설치
         /// </summary>
         /// <param name="obj"></param>
-        public async void TabAdapterReinstallProcess(object obj)
+        public async void TapAdapterReinstallProcess(object obj)
         {
              // Only an active OpenVPN connection blocks the reinstall, and other connection
              // methods may proceed.
@@ -257,7 +257,7 @@ namespace EldeTra.DialogControls
             }
             
             // This flag drives the indeterminate progress bar until both tool runs finish.
-            TabReinstalling = true;
+            TapReinstalling = true;
             await System.Threading.Tasks.Task.Run(() =>
             {
                 string install_path = "";
@@ -322,7 +322,7 @@ namespace EldeTra.DialogControls
                     Global.log.Information(ex.ToString());
                 }
             });
-            TabReinstalling = false;
+            TapReinstalling = false;
         }
 
         public event PropertyChangedEventHandler PropertyChanged;
@@ -358,7 +358,7 @@ namespace EldeTra.DialogControls
             {
                 _IpChangeHotKey = "C";
             }
-            _TabReinstalling = false;
+            _TapReinstalling = false;
             
             // The DataContext is set before InitializeComponent so the XAML bindings resolve
             // against this control.
