@@ -92,7 +92,7 @@ namespace EldeTra.VPNTool
         {
             get
             {
-                return this._SetChecked ?? (this._SetChecked = new RelayCommand<object>(new Action<object>(this.SetCheckedProcess), (object x) => true));
+                return this._SetChecked ?? (this._SetChecked = new RelayCommand<object>(this.SetCheckedProcess, x => true));
             }
         }
 
@@ -127,7 +127,7 @@ namespace EldeTra.VPNTool
         {
             get
             {
-                return this._SetIpUse ?? (this._SetIpUse = new RelayCommand<object>(new Action<object>(this.SetIpUseProcess), (object x) => true));
+                return this._SetIpUse ?? (this._SetIpUse = new RelayCommand<object>(this.SetIpUseProcess, x => true));
             }
         }
 
@@ -158,7 +158,7 @@ namespace EldeTra.VPNTool
         {
             get
             {
-                return this._SaveMemo ?? (this._SaveMemo = new RelayCommand<object>(new Action<object>(this.SaveMemoProcess), (object x) => true));
+                return this._SaveMemo ?? (this._SaveMemo = new RelayCommand<object>(this.SaveMemoProcess, x => true));
             }
         }
 

@@ -228,11 +228,11 @@ namespace EldeTra.VPNTool
                 // A leftover openvpn.exe of this program would hold the management port.
                 ConnClear();
 
-                conn_thread = new Thread(new ThreadStart(() => {
+                conn_thread = new Thread(() => {
                     VPNProcessingComment = "VPN을 연결중입니다.";
                     start_openvpn();
                     ovpn_state_checker().Wait();
-                }));
+                });
 
                 conn_thread.IsBackground = true;
                 conn_thread.Start();

@@ -315,8 +315,7 @@ namespace EldeTra.VPNTool
                     rasDialer.PhoneBookPath = phoneBookPath;
                     rasDialer.Credentials = new NetworkCredential(ConnId, _password);
 
-                    rasDialer.StateChanged += new EventHandler<StateChangedEventArgs>(
-                        (sender, e) =>
+                    rasDialer.StateChanged += (sender, e) =>
                         {
                             // These captured values are the only way the completion handler learns
                             // the RAS error code. They hold whatever the last state event
@@ -333,11 +332,9 @@ namespace EldeTra.VPNTool
                             {
                                 VPNProcessingComment = getStateMessage(e.State);
                             }
-                        }
-                    );
+                        };
 
-                    rasDialer.DialCompleted += new EventHandler<DialCompletedEventArgs>(
-                        async (sender, e) =>
+                    rasDialer.DialCompleted += async (sender, e) =>
                         {
                             // A cancelled dial (from DisConn) does nothing here except clear
                             // isReconn.
@@ -368,7 +365,7 @@ namespace EldeTra.VPNTool
                                         logErrStr = string.Format("연결에러 [{0}] : {1}", last_error_code, e.Error.Message);
                                     }
                                     else {
-                                        logErrStr = string.Format("Error");
+                                        logErrStr = "Error";
                                     }
                                     
                                     Global.log.Information(logErrStr);
@@ -416,8 +413,7 @@ namespace EldeTra.VPNTool
                             // Runs for every completion, including cancel and failure, so one
                             // reconnect attempt uses up the guard.
                             isReconn = false;
-                        }
-                    );
+                        };
 
                     // Returns at once; the thread exits after this and completion runs on a DotRas
                     // callback.
@@ -573,8 +569,7 @@ namespace EldeTra.VPNTool
 
             if (connectionInfo != null)
             {
-                var projection = connectionInfo.GetProjectionInfo(RasProjectionType.IP);
-                var ipInfo = (RasIPInfo)projection;
+                var ipInfo = (RasIPInfo)connectionInfo.GetProjectionInfo(RasProjectionType.IP);
 
                 if (ipInfo != null)
                 {

@@ -282,14 +282,14 @@ namespace EldeTra.VPNTool
         private void wg_log_checker()
         {
             // The loop waits for each task on this thread, so DisConn's Join and Interrupt reach it.
-            wg_log_check_thread = new Thread(new ThreadStart(() =>
+            wg_log_check_thread = new Thread(() =>
             {
                 Ringlogger WgRingLogger = new Ringlogger(log_file, "GUI");
                 var cursor = Ringlogger.CursorAll;
                 var threadsRunning = true;
                 // Only entries after now, in nanoseconds, are read, so log lines from earlier
                 // sessions do not trigger state changes.
-                Ringlogger.UnixTimestamp ctime = new Ringlogger.UnixTimestamp((long)(DateTimeOffset.Now.ToUnixTimeSeconds() * 1000 * 1000 * 1000));
+                Ringlogger.UnixTimestamp ctime = new Ringlogger.UnixTimestamp(DateTimeOffset.Now.ToUnixTimeSeconds() * 1000 * 1000 * 1000);
                 while (threadsRunning)
                 {
                     var logdata = WgRingLogger.FollowOverTimeFromCursor(ref cursor, ctime);
@@ -341,7 +341,7 @@ namespace EldeTra.VPNTool
 
                 }
                 return;
-            }));
+            });
             wg_log_check_thread.IsBackground = true;
             wg_log_check_thread.Start();
             
@@ -357,12 +357,12 @@ namespace EldeTra.VPNTool
 
                 // Install blocks until wireguard.exe exits, so it runs off the UI thread; log
                 // watching starts only after install returns.
-                conn_thread = new Thread(new ThreadStart(() => {
+                conn_thread = new Thread(() => {
                     VPNProcessingComment = "VPN을 연결중입니다.";
                     install_tunnel();
                     wg_log_checker();
                     return;
-                }));
+                });
 
                 conn_thread.IsBackground = true;
                 conn_thread.Start();
