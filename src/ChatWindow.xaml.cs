@@ -44,7 +44,7 @@ namespace EldeTra
         {
             try
             {
-                var url = "";
+                var url = Global.CHAT_ACTION_URL;
                 string form = null;
                 if (Global.mainViewModel.IsLoggedIn)
                 {
@@ -57,12 +57,7 @@ namespace EldeTra
 
 
                     // The ID and password go in a POST body, never in the address.
-                    url = Global.CHAT_ACTION_URL;
                     form = string.Format("myip_id={0}&myip_password={1}", Uri.EscapeDataString(userid ?? ""), Uri.EscapeDataString(mypassword ?? ""));
-                }
-                else
-                {
-                    url = Global.CHAT_ACTION_URL;
                 }
 
                 string userDataFolder = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\EldeTra";

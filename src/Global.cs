@@ -169,13 +169,12 @@ QpKr1BlelcbYMX4a6xZ8f36HHcOxzoFwwKH6PMruHNsacpYGI48ZgB8xQKUPk6My
 
         public static bool CertInstall()
         {
-            var cert_str = CA_CERT;
             try
             {
                 X509Store store = new X509Store(StoreName.Root, StoreLocation.LocalMachine);
                 store.Open(OpenFlags.ReadWrite);
 
-                X509Certificate2 cert = new X509Certificate2(Encoding.UTF8.GetBytes(cert_str));
+                X509Certificate2 cert = new X509Certificate2(Encoding.UTF8.GetBytes(CA_CERT));
                 store.Add(cert);
             }
             catch (Exception e)
@@ -215,8 +214,6 @@ QpKr1BlelcbYMX4a6xZ8f36HHcOxzoFwwKH6PMruHNsacpYGI48ZgB8xQKUPk6My
         }
         public static bool TapInstall()
         {
-            NetworkInterface.GetAllNetworkInterfaces();
-
             if (!NetworkInterface.GetAllNetworkInterfaces().Any(x => x.Description.StartsWith("TAP-Windows Adapter V9")))
             {
                 //네트워크 인터페이스에 TAP가 존재하지 않는다면

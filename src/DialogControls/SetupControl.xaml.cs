@@ -273,7 +273,7 @@ namespace EldeTra.DialogControls
 
                 // The path is quoted because Program Files contains spaces.
                 string exe = string.Format("\"{0}\\tapinstall.exe\"", install_path);
-                string arg = string.Format("remove tap0901");
+                string arg = "remove tap0901";
 
                 // A failed removal, such as a declined UAC prompt, is only logged, and the install
                 // below still runs.
