@@ -148,7 +148,7 @@ namespace EldeTra.VPNTool
         {
             // Keeps the last gateway of the last adapter that has any, or an empty string if none.
             var adapters = NetworkInterface.GetAllNetworkInterfaces();
-            string _str = "";
+            string gateway = "";
             foreach (NetworkInterface adapter in adapters)
             {
                 var props = adapter.GetIPProperties();
@@ -158,12 +158,12 @@ namespace EldeTra.VPNTool
 
                     foreach (GatewayIPAddressInformation address in gateways)
                     {
-                        _str = address.Address.ToString();
+                        gateway = address.Address.ToString();
                     }
 
                 }
             }
-            return _str;
+            return gateway;
         }
 
         private void setDNS(string dns1, string dns2)
